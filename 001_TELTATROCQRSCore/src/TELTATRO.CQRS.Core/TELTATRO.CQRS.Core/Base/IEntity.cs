@@ -1,0 +1,7 @@
+namespace TELTATRO.CQRS.Core.Base;
+
+public interface IEntity
+{
+    Guid ID { get; }
+    bool IsArchived { get; }
+}

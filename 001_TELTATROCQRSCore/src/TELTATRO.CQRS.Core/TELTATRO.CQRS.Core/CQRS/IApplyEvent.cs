@@ -1,0 +1,6 @@
+namespace TELTATRO.CQRS.Core.CQRS;
+
+public interface IApplyEvent<in TEvent>
+{
+    void Apply(TEvent e);
+}

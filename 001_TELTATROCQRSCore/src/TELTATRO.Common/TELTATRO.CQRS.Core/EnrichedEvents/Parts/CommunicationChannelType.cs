@@ -1,0 +1,8 @@
+namespace TELTATRO.CQRS.Core.EnrichedEvents.Parts;
+
+public enum CommunicationChannelType
+{
+    AnyOrAll,
+    Email,
+    SMS
+}

@@ -1,0 +1,6 @@
+namespace TELTATRO.CQRS.MsSQL
+{
+    public class AboutMe
+    {
+    }
+}
