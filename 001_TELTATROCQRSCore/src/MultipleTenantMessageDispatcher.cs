@@ -244,7 +244,7 @@ namespace TELTATRO.CQRS.Core.CQRS
             var commandName = executeCommandDefinition.Command.GetType().Name;
             if (_isInDebugMode) _errorLogger.AddToSystemLog($"CQRS[{_instanceID}].ExecuteCommand([{commandName}])");
 
-            var agg = AggregateFactory.CreateInstance<TAggregate>(_serviceProvider);
+            var agg = AggregateFactory.CreateInstance<TAggregate>(_serviceProvider, Guid.Empty);
             await ExecuteCommandCommon<TCommand, TAggregate>(executeCommandDefinition, agg, commandName);
         }
 
@@ -302,13 +302,13 @@ namespace TELTATRO.CQRS.Core.CQRS
                     newlyProducedEvent.Created = newlyProducedEvent.Created.ToUniversalTime();
                 }
 
+                if (executeCommandDefinition.ShouldHydrateAggregateDuringCommandHandling) agg.ApplyEvents(new[] { newlyProducedEvent });
                 await RunPoliciesAsync<TCommand, TAggregate>((TCommand)executeCommandDefinition.Command,
                     agg,
                     newlyProducedEvent,
                     executeCommandDefinition.TenantCode,
                     executeCommandDefinition.CancellationToken);
 
-                if (executeCommandDefinition.ShouldHydrateAggregateDuringCommandHandling) agg.ApplyEvents(newlyProducedEvent);
                 resultEvents.Add(newlyProducedEvent);
 
                 if (executeCommandDefinition.CancellationToken.IsCancellationRequested)
@@ -479,7 +479,7 @@ namespace TELTATRO.CQRS.Core.CQRS
 
             public Func<TAggregate> GetFactory()
             {
-                return () => (TAggregate)AggregateFactory.CreateInstance(_sp, _target);
+                return () => (TAggregate)AggregateFactory.CreateInstance(_sp, _target, Guid.Empty);
             }
         }
 

@@ -230,11 +230,11 @@ namespace TELTATRO.CQRS.Core.CQRS
                 if (!listOfIDS.Add(newlyProducedEvent.ID)) throw new SimpleFriendlyException($"ExecuteCommand: The list of events contains duplicate event IDs for aggregate '{aggregate.GetType().Name}' with Aggregate ID '{aggregate.AggregateID}'.  Possible duplicate event: {newlyProducedEvent.GetType().FullName}", "Please ensure each event has a unique ID.");
                 if (priorEvents.Any(x => x.ID == newlyProducedEvent.ID)) throw new SimpleFriendlyException($"ExecuteCommand: Event ID '{newlyProducedEvent.ID}' already exists in stream for aggregate {aggregate.AggregateID}.", "Do not reuse event IDs.");
                 if (newlyProducedEvent.Created.Kind != DateTimeKind.Utc) { _errorLogger.AddToSystemLog($"WARNING: For aggregate '{typeof(TAggregate).Name}', event '{newlyProducedEvent.GetType().Name}' found with Created date in '{newlyProducedEvent.Created.Kind}' time.  It will be converted to UTC.  Please update the domain model to set created dates in UTC."); newlyProducedEvent.Created = newlyProducedEvent.Created.ToUniversalTime(); }
-                await RunPoliciesAsync<TCommand, TAggregate>((TCommand)executeCommandDefinition.Command, aggregate, newlyProducedEvent, executeCommandDefinition.TenantCode, executeCommandDefinition.CancellationToken);
                 if (executeCommandDefinition.ShouldHydrateAggregateDuringCommandHandling)
                 {
                     aggregate.ApplyEvents(new DomainEvent[] { newlyProducedEvent });
                 }
+                await RunPoliciesAsync<TCommand, TAggregate>((TCommand)executeCommandDefinition.Command, aggregate, newlyProducedEvent, executeCommandDefinition.TenantCode, executeCommandDefinition.CancellationToken);
                 resultEvents.Add(newlyProducedEvent);
                 if (executeCommandDefinition.CancellationToken.IsCancellationRequested) { _errorLogger.AddToSystemLog($"WARNING: Cancellation was requested during ExecuteCommand<{typeof(TCommand).Name}, {typeof(TAggregate).Name}>(), domain event was '{newlyProducedEvent.GetType().Name}'"); return; }
             }
@@ -378,7 +378,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                                         && m.GetGenericArguments().Length == 2
                                         && m.GetParameters().Length == 1);
                         var genericForFactory = addWithFactory.MakeGenericMethod(new[] { cd.CommandType, cd.AggregateType });
-                        object factoryBuilder = Activator.CreateInstance(typeof(FactoryBuilder<>).MakeGenericType(cd.AggregateType), serviceCollection, cd.AggregateType);
+                        object factoryBuilder = Activator.CreateInstance(typeof(FactoryBuilder<>).MakeGenericType(cd.AggregateType), _serviceProvider, cd.AggregateType);
                         var getFactoryMethod = factoryBuilder.GetType().GetMethod("GetFactory");
                         object typedFactory = getFactoryMethod.Invoke(factoryBuilder, null);
                         genericForFactory.Invoke(this, new object[] { typedFactory });

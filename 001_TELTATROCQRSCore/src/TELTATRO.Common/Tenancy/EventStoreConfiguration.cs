@@ -1,0 +1,6 @@
+namespace TELTATRO.Common.Tenancy;
+
+public class EventStoreConfiguration
+{
+    public string? ConnectionString { get; set; }
+}
