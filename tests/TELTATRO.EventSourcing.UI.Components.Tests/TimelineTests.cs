@@ -8,12 +8,18 @@ namespace TELTATRO.EventSourcing.UI.Components.Tests;
 
 public class TimelineTests : ComponentTestBase
 {
-    private IRenderedComponent<UserDefinedEventsTimeline> RenderTimeline() => Render<UserDefinedEventsTimeline>(p => p
-        .Add(x => x.EventStore, Store)
-        .Add(x => x.AggregateID, AggregateID)
-        .Add(x => x.TenantCode, Tenant)
-        .Add(x => x.ShowDateRangeFilter, true)
-        .Add(x => x.ShowEventTypesFilter, true));
+    private IRenderedComponent<UserDefinedEventsTimeline> RenderTimeline()
+    {
+        var cut = Render<UserDefinedEventsTimeline>(p => p
+            .Add(x => x.EventStore, Store)
+            .Add(x => x.AggregateID, AggregateID)
+            .Add(x => x.TenantCode, Tenant)
+            .Add(x => x.ShowDateRangeFilter, true)
+            .Add(x => x.ShowEventTypesFilter, true));
+        // each event view renders again once the browser's time zone is known
+        cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("[data-user-defined-event-date]").Count));
+        return cut;
+    }
 
     // the Text of each event shown in full
     private static string[] Shown(IRenderedComponent<IComponent> cut)
