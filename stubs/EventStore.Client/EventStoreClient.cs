@@ -61,7 +61,6 @@ public sealed class EventData(Uuid eventId, string type, ReadOnlyMemory<byte> da
     public string Type { get; } = type;
     public ReadOnlyMemory<byte> Data { get; } = data;
     public ReadOnlyMemory<byte> Metadata { get; } = metadata ?? ReadOnlyMemory<byte>.Empty;
-    public string ContentType { get; } = contentType;
 }
 
 public sealed record EventRecord(string EventStreamId, Uuid EventId, StreamPosition EventNumber, string EventType,
@@ -79,7 +78,7 @@ public interface IWriteResult
     StreamRevision NextExpectedStreamRevision { get; }
 }
 
-public record SuccessResult(StreamRevision NextExpectedStreamRevision = default, Position LogPosition = default) : IWriteResult;
+public record SuccessResult(StreamRevision NextExpectedStreamRevision = default) : IWriteResult;
 
 public record WrongExpectedVersionResult(string StreamName, StreamRevision NextExpectedStreamRevision, StreamRevision ActualStreamRevision) : IWriteResult;
 
@@ -112,14 +111,10 @@ public sealed class SubscriptionFilterOptions(IEventFilter filter, uint checkpoi
     Func<StreamSubscription, Position, CancellationToken, Task>? checkpointReached = null)
 {
     public IEventFilter Filter { get; } = filter;
-    public uint CheckpointInterval { get; } = checkpointInterval;
     public Func<StreamSubscription, Position, CancellationToken, Task>? CheckpointReached { get; } = checkpointReached;
 }
 
-public sealed class StreamSubscription : IDisposable
-{
-    public void Dispose() { }
-}
+public sealed class StreamSubscription;
 
 public class EventStoreClientConnectivitySettings
 {
@@ -299,7 +294,7 @@ public class EventStoreClient
                     events.Add(record);
                     _log.Add(record);
                 }
-                return new SuccessResult(new StreamRevision((ulong)(events.Count - 1)), new Position(_nextCommitPosition - 1));
+                return new SuccessResult(new StreamRevision((ulong)(events.Count - 1)));
             }
         }
 
