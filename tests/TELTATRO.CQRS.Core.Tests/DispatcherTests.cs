@@ -109,31 +109,20 @@ public class DispatcherTests
     [Fact]
     public async Task ScanningAnAssemblyRegistersHandlersAndLazySubscribers()
     {
-        var dispatcher = CreateDispatcher();
+        var provider = _services.BuildServiceProvider();
+        var dispatcher = new SingleTenantMessageDispatcher(_store, new ConsoleErrorLogger(), provider);
         dispatcher.ScanAssemblyForCommandHandlers(typeof(Account).Assembly, _services);
         await dispatcher.ScanAssemblyForAsyncSubscribers(typeof(Account).Assembly, Tenant);
 
         await dispatcher.SendCommand(new OpenAccount { AggregateID = _id, Owner = "Ann" }, Tenant, default);
         await dispatcher.SendCommand(new PostEntry { AggregateID = _id, Amount = 10 }, Tenant, default);
 
-        Assert.Equal("Ann", (await AggregateFactory.GetHydratedAggregate<Account>(_id, Tenant, _store, _services.BuildServiceProvider(), default)).Owner);
+        Assert.Equal("Ann", (await AggregateFactory.GetHydratedAggregate<Account>(_id, Tenant, _store, provider, default)).Owner);
         var posted = Assert.IsType<EntryPosted>(Assert.Single(await _store.FindEvents<Ledger>(_id, Tenant, default)));
         Assert.Equal(9, posted.Amount);
-    }
-
-    [Fact]
-    public async Task LazySubscribersAreCreatedThroughTheServiceProvider()
-    {
-        var provider = _services.BuildServiceProvider();
-        var dispatcher = new SingleTenantMessageDispatcher(_store, new ConsoleErrorLogger(), provider);
-        dispatcher.AddCommandHandlerFor<PostEntry, Ledger>(() => new Ledger(new FeeSchedule { Fee = 0 }));
-        await dispatcher.ScanAssemblyForAsyncSubscribers(typeof(Account).Assembly, Tenant);
-
-        await dispatcher.SendCommand(new PostEntry { AggregateID = _id, Amount = 7 }, Tenant, default);
-
+        // the lazy subscriber EntryProjection is created through the service provider, with its Recorder
         var (e, tenant) = Assert.Single(provider.GetRequiredService<Recorder>().Received);
-        Assert.Equal(7, ((EntryPosted)e).Amount);
-        Assert.Equal(Tenant, tenant);
+        Assert.Equal((posted.ID, Tenant), (e.ID, tenant));
     }
 
     [Fact]
@@ -164,30 +153,21 @@ public class DispatcherTests
     }
 
     [Fact]
-    public async Task ADynamicSubscriberGetsTheEventsItWasAddedFor()
+    public async Task DynamicSubscribersGetOnlyTheirEventsAndAFailingOneStopsNeitherTheOthersNorItsError()
     {
         var dispatcher = WithAccountHandlers(CreateDispatcher());
         var dynamic = new DynamicSubscriber();
-        dispatcher.AddDynamicSubscriberForEvent<Withdrawn>(dynamic, Tenant);
-
-        await dispatcher.SendCommand(new Deposit { AggregateID = _id, Amount = 5 }, Tenant, default);
-        await dispatcher.SendCommand(new Withdraw { AggregateID = _id, Amount = 2 }, Tenant, default);
-
-        Assert.Equal(3, Assert.IsType<Withdrawn>(Assert.Single(dynamic.Received)).Amount);
-    }
-
-    [Fact]
-    public async Task AFailingSubscriberDoesNotStopTheOthersAndItsErrorReachesTheSender()
-    {
-        var dispatcher = WithAccountHandlers(CreateDispatcher());
         var after = new RecordingSubscriber();
+        dispatcher.AddDynamicSubscriberForEvent<Withdrawn>(dynamic, Tenant);
         dispatcher.AddDynamicSubscriberForEvent<Deposited>(new FailingSubscriber(), Tenant);
         dispatcher.AddSubscriberForAsync<Deposited>(after, Tenant);
 
         await Assert.ThrowsAsync<TimeoutException>(() => dispatcher.SendCommand(new Deposit { AggregateID = _id, Amount = 5 }, Tenant, default));
+        await dispatcher.SendCommand(new Withdraw { AggregateID = _id, Amount = 2 }, Tenant, default);
 
+        Assert.Equal(3, Assert.IsType<Withdrawn>(Assert.Single(dynamic.Received)).Amount);
         Assert.Single(after.Received);
-        Assert.Single(await _store.FindEvents<Account>(_id, Tenant, default));
+        Assert.Equal(2, (await _store.FindEvents<Account>(_id, Tenant, default)).Count());
     }
 
     [Fact]

@@ -68,9 +68,10 @@ public class InMemoryEventStoreTests
     {
         var recent = Guid.NewGuid();
         var otherType = Guid.NewGuid();
+        var otherTenant = Guid.NewGuid();
         await _store.SaveEventsFor<Account>(_id, Tenant, new DomainEvent[] { Note("A", 1) }, default);
         await _store.SaveEventsFor<Account>(recent, Tenant, new DomainEvent[] { new Deposited { AggregateID = recent } }, default);
-        await _store.SaveEventsFor<Account>(Guid.NewGuid(), "T2", new DomainEvent[] { Note("A", 1) }, default);
+        await _store.SaveEventsFor<Account>(otherTenant, "T2", new DomainEvent[] { Note("A", 1) }, default);
         await _store.SaveEventsFor<Ledger>(otherType, Tenant, new DomainEvent[] { Note("A", 1) }, default);
 
         Assert.Equal(new[] { _id, recent }.Order(), (await _store.GetIDListOf<Account>(Tenant, default)).Order());
@@ -80,9 +81,11 @@ public class InMemoryEventStoreTests
 
         await _store.DeleteAggregate<Account>(_id, Tenant, default);
         Assert.False(await _store.AggregateStreamExists<Account>(_id, Tenant, default));
-        await _store.DeleteAllStreams<Account>($"{Tenant}-{nameof(Account)}-", Tenant, default);
+        // "T" starts every stream here: only the tenant's streams of the named aggregate type go
+        await _store.DeleteAllStreams<Account>("T", Tenant, default);
         Assert.Empty(await _store.GetIDListOf<Account>(Tenant, default));
         Assert.Equal(new[] { otherType }, await _store.GetIDListOf<Ledger>(Tenant, default));
+        Assert.Equal(new[] { otherTenant }, await _store.GetIDListOf<Account>("T2", default));
         await Assert.ThrowsAsync<NotSupportedException>(() => _store.CopyStreams<Account>("esdb://localhost:2113?tls=false", recent, Tenant, "", default));
     }
 }

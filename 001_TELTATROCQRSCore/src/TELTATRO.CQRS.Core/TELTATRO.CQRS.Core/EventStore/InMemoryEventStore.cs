@@ -101,7 +101,8 @@ public class InMemoryEventStore : IEventStore
     {
         lock (_lock)
         {
-            foreach (var streamID in _streams.Keys.Where(k => k.StartsWith(startingWith, StringComparison.Ordinal)).ToArray())
+            var prefix = StreamID<TAggregate>(Guid.Empty, tenantCode)[..^36];
+            foreach (var streamID in _streams.Keys.Where(k => k.StartsWith(startingWith, StringComparison.Ordinal) && k.StartsWith(prefix, StringComparison.Ordinal)).ToArray())
                 _streams.Remove(streamID);
         }
         return Task.CompletedTask;
