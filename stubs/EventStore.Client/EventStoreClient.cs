@@ -1,8 +1,11 @@
 // Stand-in for the EventStoreDB client (package EventStore.Client), which no registry here serves; no EventStoreDB server can be had either.
 // It holds only the types and members that TELTATRO.EventStore calls. The "server" is an in-memory database, shared by every
-// client in the process that names the same address (host:port): streams with revisions, the $all log in commit order,
-// expected-version appends, deletes, tombstones and catch-up subscriptions to $all.
+// client in the process that names the same address (host resolved to IPv4, and port): streams with revisions, the $all log
+// in commit order, expected-version appends that skip event IDs already in the stream, deletes, tombstones and catch-up
+// subscriptions to $all.
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
 
@@ -167,7 +170,7 @@ public class EventStoreClient
 {
     private readonly Database _database;
 
-    public EventStoreClient(EventStoreClientSettings settings) => _database = Database.For(settings.ConnectivitySettings.Address.Authority);
+    public EventStoreClient(EventStoreClientSettings settings) => _database = Database.For(settings.ConnectivitySettings.Address);
 
     public ReadStreamResult ReadStreamAsync(Direction direction, string streamName, StreamPosition revision, long maxCount = long.MaxValue,
         bool resolveLinkTos = false, TimeSpan? deadline = null, UserCredentials? userCredentials = null, CancellationToken cancellationToken = default)
@@ -246,7 +249,14 @@ public class EventStoreClient
         private readonly HashSet<string> _tombstoned = new();
         private ulong _nextCommitPosition;
 
-        public static Database For(string address) => Servers.GetOrAdd(address, _ => new Database());
+        // one server however its host is named: localhost and 127.0.0.1 reach the same one
+        public static Database For(Uri address) => Servers.GetOrAdd($"{ResolveToIPv4(address.DnsSafeHost)}:{address.Port}", _ => new Database());
+
+        private static string ResolveToIPv4(string host)
+        {
+            try { return Dns.GetHostAddresses(host, AddressFamily.InterNetwork).FirstOrDefault()?.ToString() ?? host; }
+            catch (SocketException) { return host; }
+        }
 
         public ResolvedEvent[]? ReadStream(string streamName, Direction direction, StreamPosition from, long maxCount)
         {
@@ -287,7 +297,8 @@ public class EventStoreClient
                     return new WrongExpectedVersionResult(streamName, actualRevision, actualRevision);
                 }
                 if (events is null) _streams[streamName] = events = new List<EventRecord>();
-                foreach (var data in eventData)
+                // an event whose ID already stands in the stream is not written again, and the append still succeeds
+                foreach (var data in eventData.Where(d => !events.Any(e => e.EventId == d.EventId)))
                 {
                     var record = new EventRecord(streamName, data.EventId, new StreamPosition((ulong)events.Count), data.Type,
                         data.Data, data.Metadata, DateTime.UtcNow, new Position(_nextCommitPosition++));
