@@ -26,17 +26,20 @@ public class TimelineTests : ComponentTestBase
         => cut.FindAll("pre").Select(pre => pre.TextContent.Split('\n').First(l => l.TrimStart().StartsWith("Text:")).Trim()).ToArray();
 
     [Fact]
-    public async Task ShowsTheLoadedEventsNewestFirstAndTheDateAndTypeFiltersHideTheOthers()
+    public async Task ShowsTheLoadedEventsNewestFirstAndTheDateAndTypeFiltersInTheBrowsersTimeHideTheOthers()
     {
+        // a browser on UTC+9: the events are shown at 18:30 on days 0, 2 and 4
+        JSInterop.SetupModule("./_content/TELTATRO.EventSourcing.UI.Components/timezoneOffset.js").Setup<int>("GetTimezoneOffset").SetResult(-540);
         await SaveNotes();
         var cut = RenderTimeline();
+        string HalfAnHourBeforeShown(int day) => Day.AddDays(day).AddHours(9).AddMinutes(-30).ToString("yyyy-MM-ddTHH:mm:ss");
 
         Assert.Equal(new[] { "Text: Call on day 4", "Text: Visit on day 2", "Text: Call on day 0" }, Shown(cut));
-        cut.Find("#From").Change(Day.AddDays(1).ToString("yyyy-MM-ddTHH:mm:ss"));
+        cut.Find("#From").Change(HalfAnHourBeforeShown(2));
         Assert.Equal(new[] { "Text: Call on day 4", "Text: Visit on day 2" }, Shown(cut));
         cut.Find("[data-event-types-filter]").Change("UDE_Call");
         Assert.Equal(new[] { "Text: Call on day 4" }, Shown(cut));
-        cut.Find("#To").Change(Day.AddDays(3).ToString("yyyy-MM-ddTHH:mm:ss"));
+        cut.Find("#To").Change(HalfAnHourBeforeShown(4));
         Assert.Empty(Shown(cut));
     }
 
