@@ -33,6 +33,7 @@ namespace TELTATRO.CQRS.Core.CQRS
             internal object Command { get; set; }
             internal string TenantCode { get; set; }
             internal CancellationToken CancellationToken { get; set; }
+            internal bool HasSavedEvents { get; set; } // set once the events are saved: a retry after that would save them again
 
             public ExecuteCommandDefinition()
             {
@@ -143,7 +144,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                 {
                     await _commandHandlers[type](executeCommandDefinition);
                 }
-                catch(Exception ex)
+                catch(Exception ex) when (!executeCommandDefinition.HasSavedEvents)
                 {
                     if(_isInDebugMode) _errorLogger.AddToSystemLog($"SendCommand({c.GetType().Name},{type.Name}) FIRST TRY ERROR: {ex}");
                     await Task.Delay(1500, cancellationToken);
@@ -334,6 +335,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                 }
                 await eventStore.SaveEventsFor<TAggregate>(agg.AggregateID, executeCommandDefinition.TenantCode, resultEvents.ToArray(), executeCommandDefinition.CancellationToken);
             }
+            executeCommandDefinition.HasSavedEvents = true;
 
             // Publish after successful persistence
             foreach (var resultEvent in resultEvents)
@@ -403,6 +405,7 @@ namespace TELTATRO.CQRS.Core.CQRS
         public void ScanAssembly(Assembly assembly, string tenantCode)
         {
             var handlers = from t in assembly.GetTypes()
+                           where !t.IsAbstract && !t.IsInterface
                            from i in t.GetInterfaces()
                            where CommandHandlerInterfaces.Matches(i)
                            let args = i.GetGenericArguments()
@@ -410,6 +413,7 @@ namespace TELTATRO.CQRS.Core.CQRS
             foreach (var r in handlers) GetType().GetMethod("AddCommandHandlerFor", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null).MakeGenericMethod(r.CommandType, r.AggregateType).Invoke(this, new object[] { });
 
             var asyncSubscribers = from t in assembly.GetTypes()
+                                    where !t.IsAbstract && !t.IsInterface
                                     from i in t.GetInterfaces()
                                     where i.GetTypeInfo().IsGenericType && i.GetGenericTypeDefinition() == typeof(ISubscribeToAsync<>)
                                     select new { Type = t, EventType = i.GetGenericArguments()[0] };
@@ -451,7 +455,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                         var constructedMethod = factoryMethod.MakeGenericMethod(r.CommandType, r.AggregateType);
                         // This path still needs service provider usage for PrimaryConstructor injection
                         var factoryDelegateBuilder = typeof(FactoryBuilder<>).MakeGenericType(r.AggregateType);
-                        var builderInstance = Activator.CreateInstance(factoryDelegateBuilder, _serviceProvider, r.AggregateType);
+                        var builderInstance = Activator.CreateInstance(factoryDelegateBuilder, new Func<IServiceProvider>(() => _serviceProvider), r.AggregateType);
                         var getFactoryMethod = builderInstance.GetType().GetMethod("GetFactory");
                         var aggregateFactoryDelegate = getFactoryMethod.Invoke(builderInstance, null);
                         constructedMethod.Invoke(this, new[] { aggregateFactoryDelegate });
@@ -468,10 +472,10 @@ namespace TELTATRO.CQRS.Core.CQRS
 
         private class FactoryBuilder<TAggregate> where TAggregate : Aggregate
         {
-            private readonly IServiceProvider _sp;
+            private readonly Func<IServiceProvider> _sp;
             private readonly Type _target;
 
-            public FactoryBuilder(IServiceProvider sp, Type target)
+            public FactoryBuilder(Func<IServiceProvider> sp, Type target)
             {
                 this._sp = sp;
                 this._target = target;
@@ -479,7 +483,7 @@ namespace TELTATRO.CQRS.Core.CQRS
 
             public Func<TAggregate> GetFactory()
             {
-                return () => (TAggregate)AggregateFactory.CreateInstance(_sp, _target, Guid.Empty);
+                return () => (TAggregate)AggregateFactory.CreateInstance(_sp(), _target, Guid.Empty);
             }
         }
 
@@ -535,7 +539,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                 if (string.IsNullOrWhiteSpace(tenantCode)) continue;
                 try
                 {
-                    ScanAssemblyForAsyncSubscribers(assembly, tenantCode, isStrictMode, eventStoreTag);
+                    Task.Run(() => ScanAssemblyForAsyncSubscribers(assembly, tenantCode, isStrictMode, eventStoreTag)).GetAwaiter().GetResult();
                 }
                 catch (Exception e)
                 {
@@ -663,7 +667,7 @@ namespace TELTATRO.CQRS.Core.CQRS
 
                 try
                 {
-                    ScanInstanceForSubscribersPerTenantUsingFactory(subscriberFactory, tenantCode, eventStoreTag);
+                    Task.Run(() => ScanInstanceForSubscribersPerTenantUsingFactory(subscriberFactory, tenantCode, eventStoreTag)).GetAwaiter().GetResult();
                 }
                 catch (Exception e)
                 {

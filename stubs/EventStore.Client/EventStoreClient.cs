@@ -166,11 +166,13 @@ public sealed class ReadStreamResult : IAsyncEnumerable<ResolvedEvent>
     }
 }
 
-public class EventStoreClient
+public class EventStoreClient : IDisposable
 {
     private readonly Database _database;
 
     public EventStoreClient(EventStoreClientSettings settings) => _database = Database.For(settings.ConnectivitySettings.Address);
+
+    public void Dispose() { } // the database stays for the other clients of its server; there is no connection to close
 
     public ReadStreamResult ReadStreamAsync(Direction direction, string streamName, StreamPosition revision, long maxCount = long.MaxValue,
         bool resolveLinkTos = false, TimeSpan? deadline = null, UserCredentials? userCredentials = null, CancellationToken cancellationToken = default)

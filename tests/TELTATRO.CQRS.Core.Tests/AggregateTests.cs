@@ -50,7 +50,8 @@ public class AggregateTests
     public async Task TheReassemblerReplaysStoredEventsIntoASubscriber()
     {
         var other = Guid.NewGuid();
-        await Save(new AccountOpened { AggregateID = _id, Owner = "Ann" }, new Deposited { AggregateID = _id, Amount = 3 });
+        // the subscriber has no Apply for AccountClosed: that event is passed over
+        await Save(new AccountOpened { AggregateID = _id, Owner = "Ann" }, new AccountClosed { AggregateID = _id }, new Deposited { AggregateID = _id, Amount = 3 });
         await _store.SaveEventsFor<Account>(other, Tenant, new DomainEvent[] { new AccountOpened { AggregateID = other, Owner = "Bob" } }, default);
         var one = new RecordingSubscriber();
         var all = new RecordingSubscriber();
@@ -71,6 +72,7 @@ public class AggregateTests
         Assert.True(new Money(5, "EUR") == new Money(5, "EUR"));
         Assert.Equal(new Money(5, "EUR").GetHashCode(), new Money(5, "EUR").GetHashCode());
         Assert.True(new Money(5, "EUR") != new Money(5, "USD"));
+        Assert.True(new TaggedMoney(5, "EUR", "fee") != new TaggedMoney(6, "EUR", "fee"));
         Assert.False(new Money(5, "EUR").Equals(null));
         Assert.True(new Customer(id) == new Customer(id));
         Assert.True(new Customer(id) != new Customer(Guid.NewGuid()));

@@ -109,10 +109,12 @@ public class DispatcherTests
     [Fact]
     public async Task ScanningAnAssemblyRegistersHandlersAndLazySubscribers()
     {
-        var provider = _services.BuildServiceProvider();
-        var dispatcher = new SingleTenantMessageDispatcher(_store, new ConsoleErrorLogger(), provider);
+        // scanned while the services are registered, before their provider is built
+        var dispatcher = new SingleTenantMessageDispatcher(_store, new ConsoleErrorLogger(), null!);
         dispatcher.ScanAssemblyForCommandHandlers(typeof(Account).Assembly, _services);
         await dispatcher.ScanAssemblyForAsyncSubscribers(typeof(Account).Assembly, Tenant);
+        var provider = _services.BuildServiceProvider();
+        dispatcher.SetServiceProvider(provider);
 
         await dispatcher.SendCommand(new OpenAccount { AggregateID = _id, Owner = "Ann" }, Tenant, default);
         await dispatcher.SendCommand(new PostEntry { AggregateID = _id, Amount = 10 }, Tenant, default);
@@ -180,6 +182,23 @@ public class DispatcherTests
 
         Assert.Equal(4, Assert.IsType<Deposited>(Assert.Single(await _store.FindEvents<Account>(_id, Tenant, default))).Amount);
         await Assert.ThrowsAsync<ArgumentException>(() => dispatcher.SendCommandByRuntimeType(command, " ", default));
+    }
+
+    [Fact]
+    public async Task SendingByTypeDoesNotHandleTheCommandAgainWhenASubscriberFailsAfterTheSave()
+    {
+        foreach (IMessageDispatcher dispatcher in new IMessageDispatcher[] { CreateDispatcher(), new MultipleTenantMessageDispatcher(new ConsoleErrorLogger(), _services.BuildServiceProvider()) })
+        {
+            var subscriber = new RecordingSubscriber();
+            dispatcher.AddCommandHandlerFor<Deposit, Account>();
+            dispatcher.AddSubscriberForAsync<Deposited>(subscriber, Tenant);
+            dispatcher.AddDynamicSubscriberForEvent<Deposited>(new FailingSubscriber(), Tenant);
+
+            await Assert.ThrowsAsync<TimeoutException>(() => dispatcher.SendCommand(new Deposit { AggregateID = _id, Amount = 5 }, typeof(Deposit), Tenant, default));
+
+            Assert.Single(subscriber.Received);
+        }
+        Assert.Single(await _store.FindEvents<Account>(_id, Tenant, default));
     }
 
     private class FailingSubscriber : TELTATRO.CQRS.Core.ReadModel.IDynamicEventSubscriber

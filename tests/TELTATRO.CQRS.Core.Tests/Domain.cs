@@ -105,6 +105,12 @@ public class Money : ValueObject<Money>
     public Money(decimal amount, string currency) { _amount = amount; _currency = currency; }
 }
 
+public class TaggedMoney : Money
+{
+    private readonly string _tag;
+    public TaggedMoney(decimal amount, string currency, string tag) : base(amount, currency) => _tag = tag;
+}
+
 public class Customer : EntityBase
 {
     public Customer(Guid id) : base(id, false) { }

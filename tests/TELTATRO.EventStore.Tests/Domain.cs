@@ -39,8 +39,12 @@ public class TenantCatalog(Dictionary<string, string> connectionStrings) : ITena
     public Task<EventStoreConfiguration?> GetEventStoreConfiguration(string tenantCode, string tag, CancellationToken cancellationToken)
         => Task.FromResult(connectionStrings.TryGetValue(tenantCode, out var cs) ? new EventStoreConfiguration { ConnectionString = cs } : null);
 
-    public Task<bool> HasEventStoreConfiguration(string tenantCode, string tag, CancellationToken cancellationToken)
-        => Task.FromResult(connectionStrings.ContainsKey(tenantCode));
+    // answers after a while, as a catalog kept in a database would
+    public async Task<bool> HasEventStoreConfiguration(string tenantCode, string tag, CancellationToken cancellationToken)
+    {
+        await Task.Delay(300, cancellationToken);
+        return connectionStrings.ContainsKey(tenantCode);
+    }
 }
 
 public class ListErrorLogger : IErrorLogger

@@ -42,8 +42,8 @@ public class ESEventStoreTests
         Assert.Equal(2, earlier.Count());
         Assert.Equal(new[] { "Call", "Call" }, calls.Cast<UserDefinedEvent>().Select(e => e.EventName));
         Assert.Equal(2, Assert.IsType<OrderPlaced>(Assert.Single(latest)).Quantity);
-        // the EventName filter needs user-defined events only: the error is logged and nothing is found
-        Assert.Empty(await store.FindEvents<Order>(_id, Tenant, default, domainEventPropertyFilter: ("EventName", "Call")));
+        // the EventName filter needs user-defined events only: the error reaches the caller, not an empty stream
+        await Assert.ThrowsAsync<NotSupportedException>(() => store.FindEvents<Order>(_id, Tenant, default, domainEventPropertyFilter: ("EventName", "Call")));
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public class FactoryAndDispatcherTests
         Assert.Same(a, factory.Create(new EventStoreConfiguration { ConnectionString = _tenants["A"] }, _logger));
         Assert.NotSame(a, await factory.Create("B", "", _logger));
         Assert.Equal(2, factory.CacheCount);
-        Assert.Contains(_tenants["A"], a.AboutMe);
+        Assert.Contains(_tenants["A"].Replace(":changeit", ""), a.AboutMe);
         Assert.True(await factory.CanCreateEventStoreFromTenant("B", ""));
         Assert.False(await factory.CanCreateEventStoreFromTenant("Z", ""));
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => factory.Create("Z", "", _logger));
@@ -37,8 +37,9 @@ public class FactoryAndDispatcherTests
         var provider = new ServiceCollection().AddSingleton<Recorder>().AddSingleton<IEventStore, InMemoryEventStore>().BuildServiceProvider();
         var dispatcher = new MultipleTenantMessageDispatcher(factory, _logger, provider);
         dispatcher.AddCommandHandlerFor<PlaceOrder, Order>();
-        foreach (var tenant in new[] { "A", "B", "Z" })
-            await dispatcher.ScanAssemblyForAsyncSubscribers(typeof(Order).Assembly, tenant);
+        // the catalog answers later: the scans are done when these calls return
+        dispatcher.ScanAssemblyForAsyncSubscribersPerTenantList(typeof(Order).Assembly, new[] { "A", "B", "Z" });
+        dispatcher.ScanInstanceForSubscribersPerTenantListUsingFactory(code => new OrderLog(provider.GetRequiredService<Recorder>()), new[] { "B" });
         var id = Guid.NewGuid();
 
         await dispatcher.SendCommand(new PlaceOrder { AggregateID = id, Quantity = 1 }, "A", default);
@@ -50,7 +51,7 @@ public class FactoryAndDispatcherTests
         Assert.Equal(new[] { 1, 3 }, inA.Cast<OrderPlaced>().Select(e => e.Quantity));
         Assert.Equal(new[] { 5 }, inB.Cast<OrderPlaced>().Select(e => e.Quantity));
         Assert.Empty(await new ESEventStore(_tenants["B"], new[] { typeof(Order).Assembly }, _logger).FindEvents<Order>(id, "A", default));
-        Assert.Equal(new[] { "audit A 1", "audit A 3", "audit B 5", "log A 1", "log A 3", "log B 5" }, provider.GetRequiredService<Recorder>().Received.Order());
+        Assert.Equal(new[] { "audit A 1", "audit A 3", "audit B 5", "log A 1", "log A 3", "log B 5", "log B 5" }, provider.GetRequiredService<Recorder>().Received.Order());
         Assert.Contains(_logger.Messages, m => m.Contains("Skipping 'OrderAudit' registration for tenant 'Z'"));
     }
 }

@@ -3,6 +3,7 @@ using TELTATRO.CQRS.Core.Base;
 using TELTATRO.CQRS.Core.EventStore;
 using TELTATRO.CQRS.MsSQL.DataAccess;
 using TELTATRO.Data.Core.Dictionaries;
+using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System.ComponentModel;
@@ -132,6 +133,7 @@ public sealed class MsSQLEventStore : IEventStore
         if (aggregate != null)
         {
             context.Aggregates.Remove(aggregate);
+            cancellationToken.ThrowIfCancellationRequested();
             if (!cancellationToken.IsCancellationRequested)
             {
                 await context.SaveChangesAsync(cancellationToken);
@@ -156,6 +158,7 @@ public sealed class MsSQLEventStore : IEventStore
             context.Aggregates.Add(new DataAccess.Aggregate() { ID = aggregateID, Type = typeof(TAggregate).Name });
         }
 
+        cancellationToken.ThrowIfCancellationRequested();
         if (!cancellationToken.IsCancellationRequested)
         {
             context.Events.AddRange(newEvents.Select(q =>
@@ -171,6 +174,7 @@ public sealed class MsSQLEventStore : IEventStore
             }));
 
             await context.SaveChangesAsync(cancellationToken);
+            cancellationToken.ThrowIfCancellationRequested();
             if (!cancellationToken.IsCancellationRequested)
             {
                 await transaction.CommitAsync(cancellationToken);
@@ -183,7 +187,16 @@ public sealed class MsSQLEventStore : IEventStore
         throw new NotImplementedException("expectedVersion tracking not supported...yet");
     }
 
-    public string AboutMe => $"MsSQLEventStore ConnectionString: {_dbAccess.CreateDbContext().Database.GetConnectionString()}";
+    public string AboutMe
+    {
+        get
+        {
+            using var context = _dbAccess.CreateDbContext();
+            var connectionString = new SqlConnectionStringBuilder(context.Database.GetConnectionString());
+            connectionString.Remove("Password");
+            return $"MsSQLEventStore ConnectionString: {connectionString}";
+        }
+    }
 
     private DomainEvent DbEventToDomainEvent(DataAccess.Event e)
     {
@@ -221,7 +234,7 @@ public sealed class MsSQLEventStore : IEventStore
         await using var context = _dbAccess.CreateDbContext();
 
         string aggregateTypeName = typeof(TAggregate).Name;
-        var affectedRows = await context.Aggregates.AsNoTracking().Where(q => q.Type == aggregateTypeName).ExecuteDeleteAsync(cancellationToken);
+        var affectedRows = await context.Aggregates.AsNoTracking().Where(q => q.Type == aggregateTypeName && (tenantCode + "-" + q.Type + "-" + q.ID.ToString()).StartsWith(startingWith)).ExecuteDeleteAsync(cancellationToken);
         _eventLogger.AddToSystemLog($"Deleted {affectedRows} aggregate streams", LogMetaData.Create(tenantCode));
     }
 

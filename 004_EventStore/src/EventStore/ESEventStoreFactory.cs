@@ -58,7 +58,7 @@ public class ESEventStoreFactory : IEventStoreFactory
         $"Connection string is null or empty for tenant '{tenantCode}' with tag '{tag}'");
     }
 
-    var cacheKey = CreateCacheKey(configuration.ConnectionString);
+    var cacheKey = CreateCacheKey(configuration.ConnectionString, tryResolveHostNameToIPv4);
 
     return _cache.GetOrAdd(cacheKey, _ => new ESEventStore(
       configuration.ConnectionString,
@@ -90,7 +90,7 @@ public class ESEventStoreFactory : IEventStoreFactory
       throw new InvalidOperationException("Connection string in configuration is null or empty");
     }
 
-    var cacheKey = CreateCacheKey(configuration.ConnectionString);
+    var cacheKey = CreateCacheKey(configuration.ConnectionString, tryResolveHostNameToIPv4);
 
     return _cache.GetOrAdd(cacheKey, _ => new ESEventStore(
       configuration.ConnectionString,
@@ -114,9 +114,9 @@ public class ESEventStoreFactory : IEventStoreFactory
 
 
   [MethodImpl(MethodImplOptions.AggressiveInlining)]
-  private string CreateCacheKey(string connectionString)
+  private string CreateCacheKey(string connectionString, bool tryResolveHostNameToIPv4)
   {
-    return $"{connectionString}#{_assemblyHash}";
+    return $"{connectionString}#{tryResolveHostNameToIPv4}#{_assemblyHash}";
   }
 
   [MethodImpl(MethodImplOptions.AggressiveInlining)]

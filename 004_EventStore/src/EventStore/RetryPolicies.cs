@@ -8,7 +8,7 @@ namespace TELTATRO.EventStore;
 
 class RetryPolicies
 {
-  private static readonly Random Jitter = new();
+  private static readonly Random Jitter = Random.Shared;
 
   public static AsyncRetryPolicy RetryPolicyHandlingExceptions
   {

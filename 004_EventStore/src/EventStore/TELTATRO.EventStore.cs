@@ -123,18 +123,18 @@ public class ESEventStore : IEventStore
 
         var streamID = ComposeStreamIDFor<TAggregate>(aggregateID, tenantCode);
 
-        var readResult = _client.ReadStreamAsync(
-            Direction.Forwards, // get in same order as they're created
-            streamID,
-            StreamPosition.Start,
-            Int64.MaxValue,
-            resolveLinkTos: false,
-            cancellationToken: cancellationToken);
-
         var eventList = Array.Empty<RawEvent>();
 
         await RetryPolicies.RetryPolicyHandlingExceptions.ExecuteAsync(async () =>
         {
+            var readResult = _client.ReadStreamAsync(
+                Direction.Forwards, // get in same order as they're created
+                streamID,
+                StreamPosition.Start,
+                Int64.MaxValue,
+                resolveLinkTos: false,
+                cancellationToken: cancellationToken);
+
             var wasFound = await readResult.ReadState == ReadState.Ok;
             if (wasFound)
                 eventList = await readResult
@@ -189,6 +189,7 @@ public class ESEventStore : IEventStore
     {
         // 1) Capture a fixed snapshot "end" position once
         var end = await GetCurrentEndPositionAsync(cancellationToken).ConfigureAwait(false);
+        if (end == Position.End) return Array.Empty<Guid>(); // empty store: no event or checkpoint would reach the end
 
         var guids = new HashSet<Guid>();
         var seenStreams = new HashSet<string>(StringComparer.Ordinal);
@@ -213,7 +214,7 @@ public class ESEventStore : IEventStore
             eventAppeared: async (sub, re, ct) =>
             {
                 var evt = re.Event;
-                if (evt is null) return;
+                if (evt is null || done.Task.IsCompleted) return;
 
                 var sid = evt.EventStreamId;
                 if (!sid.StartsWith(prefix, StringComparison.Ordinal)) return;
@@ -241,6 +242,7 @@ public class ESEventStore : IEventStore
             },
             filterOptions: filter,
             cancellationToken: linkedCTS.Token);
+        _ = subscribeTask.ContinueWith(t => done.TrySetException(t.Exception!.InnerExceptions), TaskContinuationOptions.OnlyOnFaulted);
 
         // 3) Wait for completion (reaching end) or external cancellation
         await done.Task.ConfigureAwait(false);
@@ -266,6 +268,7 @@ public class ESEventStore : IEventStore
     
         // 1) Capture a fixed snapshot "end" position once
         var end = await GetCurrentEndPositionAsync(cancellationToken).ConfigureAwait(false);
+        if (end == Position.End) return Array.Empty<Guid>(); // empty store: no event or checkpoint would reach the end
         
         var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -290,7 +293,7 @@ public class ESEventStore : IEventStore
             eventAppeared: async (sub, re, ct) =>
             {
                 var evt = re.Event;
-                if (evt is null) return;
+                if (evt is null || done.Task.IsCompleted) return;
 
                 var sid = evt.EventStreamId;
                 if (!sid.StartsWith(prefix, StringComparison.Ordinal)) return;
@@ -303,6 +306,7 @@ public class ESEventStore : IEventStore
                 if (toDateUTC.HasValue && createdTimestamp > toDateUTC.Value)
                 {
                     passedEndDate = true;
+                    done.TrySetResult(true);
                     return;
                 }
                 
@@ -330,6 +334,7 @@ public class ESEventStore : IEventStore
             },
             filterOptions: filter,
             cancellationToken: linkedCTS.Token);
+        _ = subscribeTask.ContinueWith(t => done.TrySetException(t.Exception!.InnerExceptions), TaskContinuationOptions.OnlyOnFaulted);
 
         // 3) Wait for completion (reaching end) or external cancellation
         await done.Task.ConfigureAwait(false);
@@ -450,6 +455,7 @@ public class ESEventStore : IEventStore
                 new SimpleMessageServiceException("ESEventStore: Could not FindEvents()",
                     $"FindEvents<{typeof(TAggregate).Name}>({aggregateID},{tenantCode},..."),LogMetaData.Create(tenantCode, aggregateID));
             _errorLogger.AddToErrorLog(e, LogMetaData.Create(tenantCode));
+            if (e is not StreamDeletedException) throw;
             
             return Array.Empty<DomainEvent>();
         }
@@ -535,6 +541,7 @@ public class ESEventStore : IEventStore
         catch(Exception e )
         {
             _errorLogger.AddToErrorLog(e, LogMetaData.Create(tenantCode, aggregateID));
+            if (e is not StreamDeletedException) throw;
         }
         
     }
@@ -606,7 +613,7 @@ public class ESEventStore : IEventStore
         try
         {
             var eventStoreClientSettings = EventStoreClientSettings.Create(targetEventStoreConnectionString);
-            var client = GetEventStoreClient(targetEventStoreConnectionString, eventStoreClientSettings, _errorLogger);
+            using var client = GetEventStoreClient(targetEventStoreConnectionString, eventStoreClientSettings, _errorLogger);
             
             var streamIDGenerated = ComposeStreamIDFor<TAggregate>(aggregateID, tenantCode);
             
@@ -627,6 +634,7 @@ public class ESEventStore : IEventStore
         catch (Exception e)
         {
              _errorLogger.AddToErrorLog(e, LogMetaData.Create(tenantCode));
+             throw;
         }
     }
     
@@ -1054,11 +1062,11 @@ public class ESEventStore : IEventStore
         //Perform as deletion rather than tombstone so that the stream can be rebuilt again
         var deleteResult = await _client.DeleteAsync(streamID, StreamState.Any);
 
-        var result = await _client.AppendToStreamAsync(
+        var result = await RetryPolicies.RetryPolicyHandlingExceptions.ExecuteAsync(() => _client.AppendToStreamAsync(
             streamID,
             StreamState.Any,
             rebuildEvents
-        );
+        ));
         
         return result.NextExpectedStreamRevision.ToInt64();
     }
@@ -1206,5 +1214,5 @@ public class ESEventStore : IEventStore
         }
     }
     
-    public string AboutMe=> "ESEventStore ConnectionString: "+_connectionString; 
+    public string AboutMe=> "ESEventStore ConnectionString: "+Regex.Replace(_connectionString, "(://[^:/@]+):[^@]*@", "$1@"); 
 }

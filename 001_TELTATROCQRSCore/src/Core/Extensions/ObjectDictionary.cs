@@ -48,7 +48,7 @@ namespace TELTATRO.CQRS.Core.Extensions
                 {
                     try
                     {
-                        if (skipNestedChildObjects && !IsBulitin(value))
+                        if (skipNestedChildObjects && (value is null || !IsBulitin(value)))
                         {
                             dictionary.Add(propertyDescriptor.Name, default(T));
                         }
@@ -84,7 +84,7 @@ namespace TELTATRO.CQRS.Core.Extensions
                     continue;
                 }
 
-                if (p.PropertyType.IsValueTypeOrString())
+                if (v.GetType().IsValueTypeOrString())
                     dictionary[n] = v;
                 else
                 {
@@ -95,7 +95,7 @@ namespace TELTATRO.CQRS.Core.Extensions
                         foreach (var item in e)
                         {
                             var itemKey = $"{n}[{itemCount++}]";
-                            if (item.GetType().IsValueTypeOrString())
+                            if (item is null || item.GetType().IsValueTypeOrString())
                                 dictionary.Add(itemKey, item);
                             else
                                 Flatten(dictionary, item, itemKey);

@@ -26,6 +26,7 @@ namespace TELTATRO.CQRS.Core.ReadModel
             foreach (var domainEvent in events)
             {
                 if (cancellationToken.IsCancellationRequested) break;
+                if (!typeof(ISubscribeToAsync<>).MakeGenericType(domainEvent.GetType()).IsInstanceOfType(_assembler)) continue;
                 await (Task)GetType().GetMethod("ExecuteApply")!
                     .MakeGenericMethod(domainEvent.GetType())
                     .Invoke(this, new object[] { _assembler, domainEvent, tenantCode })!;

@@ -74,6 +74,7 @@ namespace TELTATRO.EventSourcing.UI.Components.EventViews
 
         protected override void OnParametersSet()
         {
+            _files.Clear();
             if (RawEvent is not null && !string.IsNullOrEmpty(RawEvent.EventName))
             {
                 try

@@ -211,11 +211,11 @@ namespace TELTATRO.EventSourcing.UI.Components.PresentationLogic
                 if (attribute.Value is Newtonsoft.Json.Linq.JObject jToken)
                 {
                     var row = jToken.ToObject<IDictionary<string, object>>();
-                    dict.Add(attribute.Key.Titleize(), row.ScrubDictionaryRecursively(excludeKeys));
+                    dict[attribute.Key.Titleize()] = row.ScrubDictionaryRecursively(excludeKeys);
                 }
                 else
                 {
-                    dict.Add(attribute.Key.Titleize(), attribute.Value);
+                    dict[attribute.Key.Titleize()] = attribute.Value;
                 }
 
             }
@@ -348,9 +348,10 @@ namespace TELTATRO.EventSourcing.UI.Components.EventViews
             editContext.OnFieldChanged += HandleFieldChanged;
         }
 
-        private void HandleFieldChanged(object? sender, FieldChangedEventArgs e)
+        private async void HandleFieldChanged(object? sender, FieldChangedEventArgs e)
         {
-            OnDateFilterChanged.InvokeAsync(_model);
+            try { await OnDateFilterChanged.InvokeAsync(_model); }
+            catch (Exception ex) { await DispatchExceptionAsync(ex); }
         }
 
         public void Dispose()
@@ -445,9 +446,10 @@ namespace TELTATRO.EventSourcing.UI.Components.EventViews
         private async Task OnDeleteClick()
         {
             if (string.IsNullOrEmpty(_inputPrefixValue)) return;
+            var deletedPrefix = _inputPrefixValue;
             await EventStore.DeleteAllStreams<TDomainAggregate>(_inputPrefixValue, TenantCode, CancellationToken.None);
             _inputPrefixValue = "";
-            await OnDeleted.InvokeAsync();
+            await OnDeleted.InvokeAsync(deletedPrefix);
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder __builder)

@@ -13,7 +13,7 @@ public abstract class ValueObject<T> : IEquatable<T> where T : ValueObject<T>
 
         if (type != otherType) return false;
 
-        var fields = type.GetRuntimeFields().Where(x => !x.IsPublic && !x.IsStatic).ToArray();
+        var fields = GetFields();
 
         foreach (var field in fields)
         {

@@ -97,7 +97,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                 {
                     await _commandHandlers[type].Invoke(command);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!command.HasSavedEvents)
                 {
                     if (_isInDebugMode) _errorLogger.AddToSystemLog($"SendCommand({c.GetType().Name},{type.Name}) FIRST TRY ERROR: {ex}");
                     await Task.Delay(1500, cancellationToken);
@@ -253,6 +253,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                 }
                 await _eventStore.SaveEventsFor<TAggregate>(aggregate.AggregateID, executeCommandDefinition.TenantCode, resultEvents.ToArray(), executeCommandDefinition.CancellationToken, true);
             }
+            executeCommandDefinition.HasSavedEvents = true;
             foreach (var resultEvent in resultEvents)
             {
                 if (_isInDebugMode) _errorLogger.AddToSystemLog($"CQRS[{_instanceID}].ExecuteCommand([{commandName}]): Publishing Event: {resultEvent.GetType().Name}");
@@ -311,6 +312,7 @@ namespace TELTATRO.CQRS.Core.CQRS
         public void ScanAssembly(Assembly assembly, string tenantCode)
         {
             var combosAgg = assembly.GetTypes()
+                .Where(t => !t.IsAbstract && !t.IsInterface)
                 .SelectMany(t => t.GetInterfaces(), (t, i) => new { t, i })
                 .Where(a => CommandHandlerInterfaces.Matches(a.i))
                 .Select(a => new { args = a.i.GetGenericArguments(), cr = new { a.t } })
@@ -324,6 +326,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                 GetType().GetMethod("AddCommandHandlerFor", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null)!.MakeGenericMethod(new[] { cd.CommandType, cd.AggregateType }).Invoke(this, new object[] { });
 
 			var combos = assembly.GetTypes()
+				.Where(t => !t.IsAbstract && !t.IsInterface)
 				.SelectMany(t => t.GetInterfaces(), (t, i) => new { t, i })
 				.Where(a => a.i.GetTypeInfo().IsGenericType)
 				.Where(a => a.i.GetGenericTypeDefinition() == typeof(ISubscribeToAsync<>))
@@ -335,10 +338,10 @@ namespace TELTATRO.CQRS.Core.CQRS
 
         private class FactoryBuilder<TAggregate> where TAggregate : Aggregate
         {
-            private readonly IServiceProvider _sp;
+            private readonly Func<IServiceProvider> _sp;
             private readonly Type _target;
-            public FactoryBuilder(IServiceProvider sp, Type target) { _sp = sp; _target = target; }
-            public Func<TAggregate> GetFactory() { return () => (TAggregate)AggregateFactory.CreateInstance(_sp, _target, Guid.Empty); }
+            public FactoryBuilder(Func<IServiceProvider> sp, Type target) { _sp = sp; _target = target; }
+            public Func<TAggregate> GetFactory() { return () => (TAggregate)AggregateFactory.CreateInstance(_sp(), _target, Guid.Empty); }
         }
 
         public void ScanAssemblyForCommandHandlers(Assembly assembly, IServiceCollection serviceCollection, bool isStrictMode = true)
@@ -378,7 +381,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                                         && m.GetGenericArguments().Length == 2
                                         && m.GetParameters().Length == 1);
                         var genericForFactory = addWithFactory.MakeGenericMethod(new[] { cd.CommandType, cd.AggregateType });
-                        object factoryBuilder = Activator.CreateInstance(typeof(FactoryBuilder<>).MakeGenericType(cd.AggregateType), _serviceProvider, cd.AggregateType);
+                        object factoryBuilder = Activator.CreateInstance(typeof(FactoryBuilder<>).MakeGenericType(cd.AggregateType), new Func<IServiceProvider>(() => _serviceProvider), cd.AggregateType);
                         var getFactoryMethod = factoryBuilder.GetType().GetMethod("GetFactory");
                         object typedFactory = getFactoryMethod.Invoke(factoryBuilder, null);
                         genericForFactory.Invoke(this, new object[] { typedFactory });
@@ -605,6 +608,7 @@ namespace TELTATRO.CQRS.Core.CQRS
             internal Object Command { get; set; }
             internal string TenantCode { get; set; }
             internal CancellationToken CancellationToken { get; set; }
+            internal bool HasSavedEvents { get; set; } // set once the events are saved: a retry after that would save them again
             public ExecuteCommandDefinition() { }
             public ExecuteCommandDefinition(Object command, string tenantCode, CancellationToken cancellationToken, bool shouldHydrateAggregateDuringCommandHandling = true)
             {
