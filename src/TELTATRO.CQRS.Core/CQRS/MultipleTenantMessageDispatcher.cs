@@ -109,7 +109,7 @@ namespace TELTATRO.CQRS.Core.CQRS
         private void Initialize()
         {
             string ticks = DateTime.UtcNow.Ticks.ToString();
-            _instanceID = ticks.Substring(ticks.Length - 5, ticks.Length - (ticks.Length - 5));
+            _instanceID = ticks.Substring(ticks.Length - 5);
             _commandHandlers?.Clear();
             _eventSubscribersAsync?.Clear();
             _commandHandlers = new Dictionary<Type, Func<ExecuteCommandDefinition, Task>>();
@@ -557,8 +557,8 @@ namespace TELTATRO.CQRS.Core.CQRS
                            select new { CommandType = args[0], AggregateType = instance.GetType() };
             foreach (var r in handlers)
             {
-                var methodToFind = GetType();
-                var method = methodToFind.GetMethod("AddCommandHandlerFor", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                var dispatcherType = GetType();
+                var method = dispatcherType.GetMethod("AddCommandHandlerFor", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
                 var genericMethod = method.MakeGenericMethod(r.CommandType, r.AggregateType);
                 genericMethod.Invoke(this, new object[] { });
             }
@@ -652,8 +652,7 @@ namespace TELTATRO.CQRS.Core.CQRS
             // Common strings/types that might appear
             string[] keywords = { "eventstore", "event store", "event_store", "connection string", "connectionstring", "cosmos", "mongodb", "sql", "tenant not configured", "not configured for tenant" };
             bool IsMatch() { foreach (var k in keywords) { if (message.Contains(k) || typeName.Contains(k)) return true; } return false; }
-            var miss = IsMatch();
-            return miss || IsLikelyEventStoreRelatedFailure(ex.InnerException);
+            return IsMatch() || IsLikelyEventStoreRelatedFailure(ex.InnerException);
         }
 
         public void ScanInstanceForSubscribersPerTenantListUsingFactory<TSubscriber>(Func<string, TSubscriber> subscriberFactory, IEnumerable<string> tenantCodes, string eventStoreTag = "") where TSubscriber : class
@@ -793,7 +792,7 @@ namespace TELTATRO.CQRS.Core.CQRS
             TAggregate aggregate,
             DomainEvent newlyProducedEvent,
             string tenantCode,
-            System.Threading.CancellationToken ct)
+            CancellationToken ct)
             where TAggregate : Aggregate
         {
             if (_policies == null)

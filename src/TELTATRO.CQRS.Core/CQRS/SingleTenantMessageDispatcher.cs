@@ -191,9 +191,8 @@ namespace TELTATRO.CQRS.Core.CQRS
         {
             var commandName = executeCommandDefinition.Command.GetType().Name;
             if (_isInDebugMode) _errorLogger.AddToSystemLog($"CQRS[{_instanceID}].ExecuteCommand(Factory)[{commandName}])");
-            TAggregate? created = factory();
-            if (created is null) { throw new InvalidOperationException("Factory returned null for aggregate type " + typeof(TAggregate).FullName); }
-            TAggregate aggregate = created;
+            TAggregate? aggregate = factory();
+            if (aggregate is null) { throw new InvalidOperationException("Factory returned null for aggregate type " + typeof(TAggregate).FullName); }
             await ExecuteCommandCommon<TCommand, TAggregate>(executeCommandDefinition, aggregate, commandName);
         }
 
@@ -315,11 +314,11 @@ namespace TELTATRO.CQRS.Core.CQRS
                 .Where(t => !t.IsAbstract && !t.IsInterface)
                 .SelectMany(t => t.GetInterfaces(), (t, i) => new { t, i })
                 .Where(a => CommandHandlerInterfaces.Matches(a.i))
-                .Select(a => new { args = a.i.GetGenericArguments(), cr = new { a.t } })
+                .Select(a => new { args = a.i.GetGenericArguments(), a.t })
                 .Select(a => new
                 {
                     CommandType = a.args[0],
-                    AggregateType = a.cr.t
+                    AggregateType = a.t
                 });
 
             foreach (var cd in combosAgg)
@@ -353,11 +352,11 @@ namespace TELTATRO.CQRS.Core.CQRS
                 .Where(t => !t.IsAbstract && !t.IsInterface)
                 .SelectMany(t => t.GetInterfaces(), (t, i) => new { t, i })
                 .Where(a => CommandHandlerInterfaces.Matches(a.i))
-                .Select(a => new { args = a.i.GetGenericArguments(), cr = new { a.t } })
+                .Select(a => new { args = a.i.GetGenericArguments(), a.t })
                 .Select(a => new
                 {
                     CommandType = a.args[0],
-                    AggregateType = a.cr.t
+                    AggregateType = a.t
                 });
 
             foreach (var cd in combosAgg)
@@ -365,7 +364,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                 try
                 {
                     // Heuristic detection of constructors: parameterless, otherwise factory
-                    System.Reflection.ConstructorInfo[] ctors = cd.AggregateType.GetConstructors();
+                    ConstructorInfo[] ctors = cd.AggregateType.GetConstructors();
                     bool hasNoDI = ctors.Any(c => c.GetParameters().Length == 0);
                     if (hasNoDI)
                     {
@@ -404,8 +403,7 @@ namespace TELTATRO.CQRS.Core.CQRS
                 .Where(t => !t.IsAbstract && !t.IsInterface)
                 .SelectMany(t => t.GetInterfaces(), (t, i) => new { t, i })
                 .Where(a => a.i.IsGenericType && a.i.GetGenericTypeDefinition() == typeof(ISubscribeToAsync<>))
-                .Select(a => new { dc = new { a.t }, eventType = a.i.GetGenericArguments()[0] })
-                .Select(a => new { Type = a.dc.t, EventType = a.eventType });
+                .Select(a => new { Type = a.t, EventType = a.i.GetGenericArguments()[0] });
 
             foreach (var type in subscriberTypes)
             {
@@ -452,8 +450,8 @@ namespace TELTATRO.CQRS.Core.CQRS
 
             foreach (var c in combos)
             {
-                var aggregateType = GetType();
-                var addMethod = aggregateType.GetMethod("AddCommandHandlerFor", BindingFlags.Instance | BindingFlags.Public, null, Type.EmptyTypes, null);
+                var dispatcherType = GetType();
+                var addMethod = dispatcherType.GetMethod("AddCommandHandlerFor", BindingFlags.Instance | BindingFlags.Public, null, Type.EmptyTypes, null);
                 var generic = addMethod.MakeGenericMethod(new[] { c.CommandType, c.AggregateType });
                 generic.Invoke(this, Array.Empty<object>());
             }

@@ -35,7 +35,7 @@ namespace TELTATRO.CQRS.Core.Extensions
                 }
                 if (IsOfType<T>(value))
                 {
-                    if (skipNestedChildObjects && !IsBulitin(value))
+                    if (skipNestedChildObjects && !IsBuiltin(value))
                     {
                         dictionary.Add(propertyDescriptor.Name, default(T));
                     }
@@ -48,7 +48,7 @@ namespace TELTATRO.CQRS.Core.Extensions
                 {
                     try
                     {
-                        if (skipNestedChildObjects && (value is null || !IsBulitin(value)))
+                        if (skipNestedChildObjects && (value is null || !IsBuiltin(value)))
                         {
                             dictionary.Add(propertyDescriptor.Name, default(T));
                         }
@@ -102,7 +102,7 @@ namespace TELTATRO.CQRS.Core.Extensions
                         }
                     }
                     else
-                        Flatten(dictionary, (object)v, n);
+                        Flatten(dictionary, v, n);
                 }
             }
         }
@@ -114,7 +114,7 @@ namespace TELTATRO.CQRS.Core.Extensions
             return value is T;
         }
 
-        private static bool IsBulitin(object o)
+        private static bool IsBuiltin(object o)
         {
             Type t = o.GetType();
             return ((t.IsPrimitive

@@ -102,8 +102,7 @@ namespace TELTATRO.CQRS.Core.Extensions
                 throw new InvalidOperationException($"SendCommand invocation returned null for command type '{commandType.Name}' with tenantCode '{tenantCode}'. " +
                     "This may indicate the command handler is not properly registered or the dispatcher is misconfigured.");
 
-            Task task = (Task)invokeResult;
-            await task;
+            await (Task)invokeResult;
         }
     }
 

@@ -5,7 +5,7 @@ using TELTATRO.CQRS.Core.Extensions;
 namespace TELTATRO.CQRS.Core.ReadModel
 {
     /// <summary>
-    /// Replays stored domain events through the aggregate's IApplyAsync handlers to rebuild
+    /// Replays stored domain events through the assembler's ISubscribeToAsync handlers to rebuild
     /// a read-model from scratch, either for a single aggregate or the entire collection.
     /// </summary>
     public class ReadModelReassembler<TAggregate> where TAggregate : Aggregate, new()
