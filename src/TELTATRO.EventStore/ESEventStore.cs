@@ -99,9 +99,7 @@ public class ESEventStore : IEventStore
         eventStoreClientSettings.ConnectivitySettings.Insecure = connectionString.Contains("tls=false");
         eventStoreClientSettings.LoggerFactory = LoggerFactory.Create(builder => builder.AddConsole(options => options.LogToStandardErrorThreshold = LogLevel.Information));
 
-        var c = new EventStoreClient(eventStoreClientSettings);
-
-        return c;
+        return new EventStoreClient(eventStoreClientSettings);
     }
 
     public async Task<IEnumerable<RawEvent>> LoadRawEventsFor<TAggregate>(Guid aggregateID, string tenantCode, CancellationToken cancellationToken)
@@ -374,7 +372,7 @@ public class ESEventStore : IEventStore
             return Position.End; // empty store edge case
         }
 
-        return getEndTask()!;
+        return getEndTask();
     }
     
     private static bool TryParseTailGuid(string streamId, out Guid id)
@@ -560,8 +558,7 @@ public class ESEventStore : IEventStore
             return;
         }
         
-         List<ResolvedEvent> resolvedEvents = new List<ResolvedEvent>();
-        resolvedEvents = await _client.ReadAllAsync(Direction.Forwards, Position.Start, long.MaxValue, resolveLinkTos: false, cancellationToken: cancellationToken).ToListAsync();
+        List<ResolvedEvent> resolvedEvents = await _client.ReadAllAsync(Direction.Forwards, Position.Start, long.MaxValue, resolveLinkTos: false, cancellationToken: cancellationToken).ToListAsync();
         
         if(resolvedEvents!=null && resolvedEvents.Any())
         {
@@ -571,7 +568,7 @@ public class ESEventStore : IEventStore
           foreach (var item in streamGroupData)
           {
               var aggregateTypeName = $"{tenantCode}-{typeof(TAggregate).Name}";
-              var aggregateIDString = GetAggregateIDFromEventName(item.Key, aggregateTypeName);
+              var aggregateIDString = GetAggregateIDFromStreamName(item.Key, aggregateTypeName);
               if(Guid.TryParse(aggregateIDString, out Guid aggregateID))
               {
                   await DeleteAggregate<TAggregate>(aggregateID, tenantCode, cancellationToken);
@@ -768,7 +765,7 @@ public class ESEventStore : IEventStore
             
             await RetryPolicies.RetryPolicyHandlingExceptions.ExecuteAsync(async _ =>
             {
-                var writeResult = await client.AppendToStreamAsync(
+                await client.AppendToStreamAsync(
                     streamID,
                     StreamState.Any,
                     newEventDatas,
@@ -1017,9 +1014,8 @@ public class ESEventStore : IEventStore
 
     internal async Task<long> RebuildEventsExcludingLastFor<TAggregate>(Guid aggregateID, string tenantCode, int numOfEventsToExclude= 1)
     {
-        var result = await RebuildEventsExcludingLast(ComposeStreamIDFor<TAggregate>(aggregateID, tenantCode),
+        return await RebuildEventsExcludingLast(ComposeStreamIDFor<TAggregate>(aggregateID, tenantCode),
             numOfEventsToExclude);
-        return result;
     }
     
     internal async Task<long> RebuildEventsExcludingLast(string streamID, int numOfEventsToExclude= 1)
@@ -1060,7 +1056,7 @@ public class ESEventStore : IEventStore
         }
             
         //Perform as deletion rather than tombstone so that the stream can be rebuilt again
-        var deleteResult = await _client.DeleteAsync(streamID, StreamState.Any);
+        await _client.DeleteAsync(streamID, StreamState.Any);
 
         var result = await RetryPolicies.RetryPolicyHandlingExceptions.ExecuteAsync(() => _client.AppendToStreamAsync(
             streamID,
@@ -1107,26 +1103,24 @@ public class ESEventStore : IEventStore
         }
     }
 
-    private static RawEvent DeserializeRaw(EventRecord eventData, Guid aggregateID)
+    private static RawEvent DeserializeRaw(EventRecord eventRecord, Guid aggregateID)
     {
-        var message = Encoding.UTF8.GetString(eventData.Data.ToArray());
+        var message = Encoding.UTF8.GetString(eventRecord.Data.ToArray());
  
         var deserializedObject = JsonConvert.DeserializeObject<Dictionary<string,object>>(message);
 
-        deserializedObject["EventName"] = eventData.EventType;
+        deserializedObject["EventName"] = eventRecord.EventType;
         
-        var result = new RawEvent
+        return new RawEvent
         {
-            ID = eventData.EventId.ToGuid(),
+            ID = eventRecord.EventId.ToGuid(),
             AggregateID = aggregateID,
-            EventName = eventData.EventType,
-            Created = eventData.Created,
+            EventName = eventRecord.EventType,
+            Created = eventRecord.Created,
             CreatedBy = deserializedObject.GetSafeStringValue("CreatedBy"),
             IsArchived = deserializedObject.GetSafeBooleanValue("IsArchived").GetValueOrDefault(),
             Data = deserializedObject
         };
-
-        return result;
     }
 
     internal Type GetTypeFromFullName(string fullClassName)
@@ -1149,8 +1143,8 @@ public class ESEventStore : IEventStore
         }
         
         // if we get here, then the event was not found
-        var getTypeFromFullName = string.Join(", ", _typeLookupAssemblies.Select(a => a.GetName().Name));
-        throw new Exception($"Type {fullClassName} was not found in any specified assemblies (searched: {getTypeFromFullName}) or in any currently loaded assembly");
+        var searchedAssemblyNames = string.Join(", ", _typeLookupAssemblies.Select(a => a.GetName().Name));
+        throw new Exception($"Type {fullClassName} was not found in any specified assemblies (searched: {searchedAssemblyNames}) or in any currently loaded assembly");
     }
 
     private static Guid GetAggregateIDFromEvent(object e)
@@ -1158,21 +1152,19 @@ public class ESEventStore : IEventStore
         var idProperty = e.GetType().GetProperty("AggregateID");
         if(idProperty == null)
             throw new Exception($"Event type {e.GetType().Name} is missing an AggregateID field");
-        var id = (Guid) idProperty.GetValue(e)!;
-        return id;
+        return (Guid) idProperty.GetValue(e)!;
     }
     private static Guid GetAggregateIDFromEvent(DomainEvent e)
     {
         if(e.AggregateID == default(Guid))
             throw new Exception($"Event type {e.GetType().Name} has no value for AggregateID");
-        var id = e.AggregateID;
-        return id;
+        return e.AggregateID;
     }
 
-    private static string GetAggregateIDFromEventName(string eventName, string aggregateTypeName)
+    private static string GetAggregateIDFromStreamName(string streamName, string aggregateTypeName)
     {
         // Complex removal of prefix$ and 'Aggregate-' and -
-        var aggregateIDString =eventName.Substring(eventName.IndexOf("@", StringComparison.Ordinal)+1).Replace(aggregateTypeName+"-", "");
+        var aggregateIDString =streamName.Substring(streamName.IndexOf("@", StringComparison.Ordinal)+1).Replace(aggregateTypeName+"-", "");
         return aggregateIDString;
     }
 

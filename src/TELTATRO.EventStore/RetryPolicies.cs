@@ -26,8 +26,8 @@ class RetryPolicies
           context.TryGetValue("Logger", out var logger);
           var message = $"Failed to send/receive data, retry #{retryCount} in {timeSpan.TotalSeconds:F1}s -- " +
                         exception.Message;
-          if (retryCount < 3) (logger as IErrorLogger)?.AddToSystemLog(message, TELTATRO.Common.Logging.LogMetaData.None);
-          else (logger as IErrorLogger)?.AddToErrorLog(new Exception(message, exception), TELTATRO.Common.Logging.LogMetaData.None);
+          if (retryCount < 3) (logger as IErrorLogger)?.AddToSystemLog(message, LogMetaData.None);
+          else (logger as IErrorLogger)?.AddToErrorLog(new Exception(message, exception), LogMetaData.None);
         });
   }
 
@@ -47,8 +47,8 @@ class RetryPolicies
           context.TryGetValue("Logger", out var logger);
           var message = $"Failed to send/receive data, retry #{retryCount} in {timeSpan.TotalSeconds:F1}s -- " +
                         exception.Message;
-          if (retryCount < 3) (logger as IErrorLogger)?.AddToSystemLog(message, TELTATRO.Common.Logging.LogMetaData.None);
-          else (logger as IErrorLogger)?.AddToErrorLog(new Exception(message, exception), TELTATRO.Common.Logging.LogMetaData.None);
+          if (retryCount < 3) (logger as IErrorLogger)?.AddToSystemLog(message, LogMetaData.None);
+          else (logger as IErrorLogger)?.AddToErrorLog(new Exception(message, exception), LogMetaData.None);
         });
   }
 
