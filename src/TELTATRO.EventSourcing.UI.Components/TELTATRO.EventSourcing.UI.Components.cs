@@ -30,7 +30,6 @@ using TELTATRO.EventSourcing.UI.Components.PresentationLogic;
 using TELTATRO.EventSourcing.UI.Components;
 using TELTATRO.EventSourcing.UI.Components.Model;
 using Humanizer;
-using YamlDotNet.Serialization;
 using Microsoft.AspNetCore.Components;
 using Syncfusion.Blazor.Calendars;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
@@ -184,14 +183,9 @@ namespace TELTATRO.EventSourcing.UI.Components.PresentationLogic
     {
         public static string ToYAML(this IDictionary<string, object> source, string[] excludeKeys)
         {
-            var serializer = new SerializerBuilder().Build();
-
             var scrubbedDict = source.ScrubDictionaryRecursively(excludeKeys);
 
-            var data = YamlConverter.YamlConvert.SerializeObject(scrubbedDict);
-
-
-            return data;
+            return YamlConverter.YamlConvert.SerializeObject(scrubbedDict);
         }
 
         private static IDictionary<string, object> ScrubDictionaryRecursively(this IDictionary<string, object> source,
@@ -199,18 +193,11 @@ namespace TELTATRO.EventSourcing.UI.Components.PresentationLogic
         {
             Dictionary<string, object> dict = new Dictionary<string, object>();
 
-            Type[] dictionaryTypes =
-            {
-                typeof(IDictionary<,>),
-                typeof(System.Collections.IDictionary),
-                typeof(IReadOnlyDictionary<,>)
-            };
-
             foreach (var attribute in source.Where(x => !excludeKeys.Contains(x.Key)))
             {
-                if (attribute.Value is Newtonsoft.Json.Linq.JObject jToken)
+                if (attribute.Value is Newtonsoft.Json.Linq.JObject jObject)
                 {
-                    var row = jToken.ToObject<IDictionary<string, object>>();
+                    var row = jObject.ToObject<IDictionary<string, object>>();
                     dict[attribute.Key.Titleize()] = row.ScrubDictionaryRecursively(excludeKeys);
                 }
                 else
