@@ -26,8 +26,7 @@ internal sealed class EventStoreDbContext : DbContext
             x.MigrationsHistoryTable(MigrationsHistoryTableName, EventStoreTablesSchemaName);
         });
 
-        var options = optionsBuilder.Options;
-        return options;
+        return optionsBuilder.Options;
     }
 
     public EventStoreDbContext(DbContextOptions<EventStoreDbContext> options) : base(options) { }
@@ -60,14 +59,14 @@ internal sealed class EventStoreDbContext : DbContext
             var currentSaveDate = DateTime.UtcNow;
             foreach (var changedEntry in changedEntries)
             {
-                if (changedEntry.Entity is ICreatable entityType && changedEntry.State == EntityState.Added)
+                if (changedEntry.Entity is ICreatable creatableEntity && changedEntry.State == EntityState.Added)
                 {
-                    if (entityType.DateCreated == default(DateTime))
+                    if (creatableEntity.DateCreated == default(DateTime))
                     {
-                        entityType.DateCreated = currentSaveDate;
+                        creatableEntity.DateCreated = currentSaveDate;
                     }
                 }
-                if (((changedEntry.Entity is IModifiable modifiableEntity)))
+                if (changedEntry.Entity is IModifiable modifiableEntity)
                 {
                     modifiableEntity.DateUpdated = currentSaveDate;
                 }
